@@ -9,7 +9,6 @@ using System.Windows.Forms;
 public partial class DlManApp {
     [STAThread]
     public static int Main(string[] args) {
-        Application.EnableVisualStyles();
         using (DlManApp app = new DlManApp()) {
             string arg = args.Length > 0 ? args[0] : "";
             if (arg == "/jr") {
@@ -43,8 +42,6 @@ public partial class DlManApp {
         } while (this.recreate_main_view_p && this.force_app_close_p == false);
     }
 
-    // Logs the current user in and fetches the online list; a failure is shown and the program
-    // goes on with what is downloaded.
     public unsafe void connect() {
         DataRow user = DlManNative.currentUser();
         NetworkLoginWorkerData login_data = new NetworkLoginWorkerData();
@@ -63,7 +60,7 @@ public partial class DlManApp {
     }
 
     public unsafe bool downloadTitle(int index) {
-        DownloadZipAndUnzipWorkerData data = new DownloadZipAndUnzipWorkerData();
+        DownloadWorkerData data = new DownloadWorkerData();
         data.index = index;
         this.progress_data = (ProgressWorkerData *)&data;
         this.runProgressView(downloadZipAndUnzipThreadBridge);
@@ -99,7 +96,6 @@ public partial class DlManApp {
         this.progress_view = null;
     }
 
-    // Shows "ERROR 0nn" when the last worker failed, and returns whether it succeeded.
     private unsafe bool reportStatus() {
         if (this.progress_data->success_p == false) {
             MessageBox.Show(string.Format("ERROR {0:D3}", this.progress_data->status.code),
@@ -109,7 +105,7 @@ public partial class DlManApp {
     }
 
     private unsafe void downloadZipAndUnzipThread() {
-        DownloadZipAndUnzipWorkerData *data = (DownloadZipAndUnzipWorkerData *)this.progress_data;
+        DownloadWorkerData *data = (DownloadWorkerData *)this.progress_data;
         data->success_p = this.downloadZipAndUnzip(data->index, &data->status);
         this.progress_view.progressFinished();
     }
@@ -163,8 +159,9 @@ public partial class DlManApp {
         view.Text = "デイジーポッド６．２";
     }
 
-    public static Button dialogButton(Form view, string text, DialogResult result) {
+    public static Button dialogButton(Form view, string text, DialogResult result, EventHandler click = null) {
         Button button = new Button();
+        button.Click += click;
         button.Text = text;
         button.DialogResult = result;
         button.AutoSize = true;

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net;
 using System.Runtime.InteropServices;
 using System.Text;
+using Microsoft.VisualBasic.FileIO;
 
 namespace dlman;
 
@@ -23,14 +24,12 @@ public struct GetOnlineBookListWorkerData { public bool success_p; public DlManS
 public struct NetworkLoginWorkerData {
     public bool success_p; public DlManStatus status; public IntPtr username, password;
 }
-public struct DownloadZipAndUnzipWorkerData { public bool success_p; public DlManStatus status; public int index; }
+public struct DownloadWorkerData { public bool success_p; public DlManStatus status; public int index; }
 public struct PortableDataWorkerData { public bool success_p; public DlManStatus status; public IntPtr path; }
 
-// The model, one a process: the data folder's data.dp6 (users, bookshelves, downloaded
-// titles) and the textbook server's session and list.
 public static unsafe class DlManNative {
     private static DlManAppModel *app_model;
-    private static string data_folder;
+    public static string data_folder;
     private static string session;
     public static DataSet db;
     // one title a row: id, name, kyouka, ruby
@@ -39,10 +38,6 @@ public static unsafe class DlManNative {
     private static string settingsPath() {
         return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                             "dlman", "settings");
-    }
-
-    public static string dataFolder() {
-        return data_folder;
     }
 
     private static string dbPath() {
@@ -128,8 +123,8 @@ public static unsafe class DlManNative {
             return;
         }
         File.Delete(dbPath());
-        if (Directory.Exists(Path.Combine(data_folder, "books"))) {
-            Directory.Delete(Path.Combine(data_folder, "books"), true);
+        if (Directory.Exists(bookFolder(""))) {
+            Directory.Delete(bookFolder(""), true);
         }
     }
 
@@ -225,36 +220,28 @@ public static unsafe class DlManNative {
         return true;
     }
 
-    // Extracts a title zip into books/<id>/ and adds its row; imported titles also go on the
-    // real bookshelf.
-    private static bool addTitle(string[] title, Func<Stream> zip, bool imported_p, DlManStatus *status) {
-        try {
+    // Extracts a title zip into books/<id>/, adds its row and puts it on the real bookshelf.
+    private static bool addTitle(string[] title, Func<Stream> zip, DlManStatus *status) {
+        return attempt(30, status, () => {
             using (ZipArchive archive = new ZipArchive(zip())) {
                 archive.ExtractToDirectory(bookFolder(title[0]));
             }
-        }
-        catch (Exception e) when (e is InvalidDataException || e is IOException) {
-            status->code = 30;
-            return false;
-        }
-        db.Tables["book"].Rows.Add(title);
-        if (imported_p) {
-            addToRealBookshelf(title[0]);
-        }
-        save();
-        return true;
+            addBook(title);
+        });
     }
 
-    private static void addToRealBookshelf(string id) {
+    private static void addBook(object[] title) {
+        db.Tables["book"].Rows.Add(title);
         DataRow real = realBookshelf();
         real["titles"] = string.Join(",", ((string)real["titles"]).Split(',')
-                                     .Where(t => t != "").Append(id).Distinct());
+                                     .Where(t => t != "").Append((string)title[0]).Distinct());
+        save();
     }
 
     public static bool downloadZipAndUnzip(DlManAppModel *model, int index, DlManStatus *status) {
         string[] title = online_books[index];
         byte[] zip = fetch("books/" + title[0] + ".zip?session=" + session, status);
-        return zip != null && addTitle(title, () => new MemoryStream(zip), false, status);
+        return zip != null && addTitle(title, () => new MemoryStream(zip), status);
     }
 
     public static bool removeTitle(DlManAppModel *model, int index) {
@@ -269,16 +256,15 @@ public static unsafe class DlManNative {
 
     public static bool importPortableDataTitle(DlManAppModel *model, string path, DlManStatus *status) {
         string id = Path.GetFileNameWithoutExtension(path);
-        return addTitle(new[] {id, id, "", ""}, () => File.OpenRead(path), true, status);
+        return addTitle(new[] {id, id, "", ""}, () => File.OpenRead(path), status);
     }
 
-    // Portable data: books/<id>/ and a data.dp6 that holds only the book table.
     public static bool exportPortableData(DlManAppModel *model, string path, DlManStatus *status) {
-        return portableData(status, () => {
+        return attempt(40, status, () => {
             DataSet portable = new DataSet("dlman");
             portable.Tables.Add(db.Tables["book"].Copy());
             foreach (DataRow book in rows("book")) {
-                Microsoft.VisualBasic.FileIO.FileSystem.CopyDirectory(
+                FileSystem.CopyDirectory(
                     bookFolder((string)book["id"]), Path.Combine(path, "books", (string)book["id"]), true);
             }
             portable.WriteXml(Path.Combine(path, "data.dp6"), XmlWriteMode.WriteSchema);
@@ -286,29 +272,27 @@ public static unsafe class DlManNative {
     }
 
     public static bool importSbdd(DlManAppModel *model, string path, DlManStatus *status) {
-        return portableData(status, () => {
+        return attempt(40, status, () => {
             DataSet portable = new DataSet();
             portable.ReadXml(Path.Combine(path, "data.dp6"));
             foreach (DataRow book in portable.Tables["book"].Rows) {
                 string id = (string)book["id"];
                 if (downloadedIndex(id) < 0) {
-                    Microsoft.VisualBasic.FileIO.FileSystem.CopyDirectory(
+                    FileSystem.CopyDirectory(
                         Path.Combine(path, "books", id), bookFolder(id), true);
-                    db.Tables["book"].Rows.Add(book.ItemArray);
-                    addToRealBookshelf(id);
+                    addBook(book.ItemArray);
                 }
             }
-            save();
         });
     }
 
-    private static bool portableData(DlManStatus *status, Action job) {
+    private static bool attempt(int code, DlManStatus *status, Action job) {
         try {
             job();
             return true;
         }
         catch (Exception) {
-            status->code = 40;
+            status->code = code;
             return false;
         }
     }

@@ -6,7 +6,6 @@ using System.Windows.Forms;
 
 namespace dlman;
 
-// The menu with every job, and a tab per bookshelf of the current user listing its titles.
 public class MainView : Form {
     private DlManApp app;
     private TabControl tabs = new TabControl();
@@ -34,9 +33,9 @@ public class MainView : Form {
                 app.updateMainViewBookshelfTabs();
             }
         });
-        this.addItem(items, "ポータブルデータへの書き出し", () => this.withPath(true, app.exportPortableData));
-        this.addItem(items, "ポータブルデータの取り込み", () => this.withPath(true, app.importPortableData));
-        this.addItem(items, "タイトルの取り込み", () => this.withPath(false, app.importPortableDataTitle));
+        this.addItem(items, "ポータブルデータへの書き出し", () => this.withPath(new FolderBrowserDialog(), app.exportPortableData));
+        this.addItem(items, "ポータブルデータの取り込み", () => this.withPath(new FolderBrowserDialog(), app.importPortableData));
+        this.addItem(items, "タイトルの取り込み", () => this.withPath(new OpenFileDialog(), app.importPortableDataTitle));
         this.addItem(items, "初期化", app.reset);
         this.addItem(items, "著作権情報", app.showCopyrightView);
         this.addItem(items, "進捗テスト", app.testProgress);
@@ -44,14 +43,10 @@ public class MainView : Form {
         FlowLayoutPanel buttons = new FlowLayoutPanel();
         buttons.Dock = DockStyle.Bottom;
         buttons.AutoSize = true;
-        Button download_button = new Button();
-        download_button.Text = "ダウンロード";
-        download_button.AutoSize = true;
-        download_button.Click += (sender, e) => this.downloadSelectedTitles();
-        Button remove_button = new Button();
-        remove_button.Text = "削除";
-        remove_button.Click += (sender, e) => this.removeSelectedTitles();
-        buttons.Controls.AddRange(new Control[] {download_button, remove_button});
+        buttons.Controls.Add(DlManApp.dialogButton(this, "ダウンロード", DialogResult.None,
+                                                   (sender, e) => this.downloadSelectedTitles()));
+        buttons.Controls.Add(DlManApp.dialogButton(this, "削除", DialogResult.None,
+                                                   (sender, e) => this.removeSelectedTitles()));
         this.tabs.Dock = DockStyle.Fill;
         this.Controls.AddRange(new Control[] {this.tabs, buttons, menu});
         this.MainMenuStrip = menu;
@@ -64,19 +59,14 @@ public class MainView : Form {
         items.DropDownItems.Add(text, null, (sender, e) => action());
     }
 
-    // Asks for a folder (or a title zip file) and hands it to the job; the tabs show the result.
-    private void withPath(bool folder_p, Func<string, bool> job) {
-        FolderBrowserDialog folder_dialog = new FolderBrowserDialog();
-        OpenFileDialog file_dialog = new OpenFileDialog();
-        file_dialog.Filter = "ZIP|*.zip";
-        if (folder_p ? folder_dialog.ShowDialog() == DialogResult.OK : file_dialog.ShowDialog() == DialogResult.OK) {
-            job(folder_p ? folder_dialog.SelectedPath : file_dialog.FileName);
+    private void withPath(CommonDialog dialog, Func<string, bool> job) {
+        if (dialog.ShowDialog() == DialogResult.OK) {
+            job((dialog as FolderBrowserDialog)?.SelectedPath ?? ((OpenFileDialog)dialog).FileName);
             this.fillTabs();
         }
     }
 
     private void fillTabs() {
-        int selected_index = this.tabs.SelectedIndex;
         this.tabs.TabPages.Clear();
         foreach (DataRow bookshelf in DlManNative.bookshelves()) {
             ListView list = new ListView();
@@ -96,9 +86,6 @@ public class MainView : Form {
             TabPage page = new TabPage((string)bookshelf["name"]);
             page.Controls.Add(list);
             this.tabs.TabPages.Add(page);
-        }
-        if (selected_index > 0 && selected_index < this.tabs.TabCount) {
-            this.tabs.SelectedIndex = selected_index;
         }
     }
 

@@ -4,7 +4,6 @@ using System.Windows.Forms;
 
 namespace dlman;
 
-// A trial bookshelf's name and titles, chosen from the titles known; index -1 makes a new one.
 public class StudentBookshelfSettingView : Form {
     public StudentBookshelfSettingView(DlManApp app, int index) : this(app, index, false) {
     }
@@ -23,10 +22,9 @@ public class StudentBookshelfSettingView : Form {
         foreach (string id in ids) {
             title_list.Items.Add(DlManNative.titleInfo(id)[1], titles.Contains(id));
         }
-        Button ok_button = DlManApp.dialogButton(this, "OK", DialogResult.OK);
-        ok_button.Click += (sender, e) => DlManNative.setBookshelf(
-            index, name_box.Text, string.Join(",", title_list.CheckedIndices.Cast<int>().Select(i => ids[i])));
-        DlManApp.layoutView(this, "本だなの名前", name_box, "タイトル", title_list, ok_button,
+        DlManApp.layoutView(this, "本だなの名前", name_box, "タイトル", title_list,
+                            DlManApp.dialogButton(this, "OK", DialogResult.OK, (sender, e) => DlManNative.setBookshelf(
+                                index, name_box.Text, string.Join(",", title_list.CheckedIndices.Cast<int>().Select(i => ids[i])))),
                             DlManApp.dialogButton(this, "キャンセル", DialogResult.Cancel));
     }
 }

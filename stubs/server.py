@@ -9,36 +9,32 @@ HERE = os.path.dirname(os.path.abspath(__file__))
 sessions = set()
 
 
-def rows(name):
-    with open(os.path.join(HERE, name), encoding="utf-8") as f:
-        return [line.rstrip("\n").split("\t") for line in f if line.strip()]
+def read(name):
+    with open(os.path.join(HERE, name), "rb") as f:
+        return f.read()
 
 
 class Handler(BaseHTTPRequestHandler):
     def do_GET(self):
         url = urlparse(self.path)
         query = {k: v[0] for k, v in parse_qs(url.query).items()}
+        folder = os.path.join(HERE, url.path[1:-len(".zip")])
+        body, code = b"", 403
         if url.path == "/login":
-            if [query.get("id"), query.get("password")] not in rows("users.tsv"):
-                return self.reply(403)
-            key = secrets.token_hex(16)
-            sessions.add(key)
-            return self.reply(200, key.encode())
-        if query.get("session") not in sessions:
-            return self.reply(403)
-        if url.path == "/books":
-            return self.reply(200, "".join("\t".join(r) + "\n" for r in rows("books.tsv")).encode())
-        folder = os.path.join(HERE, "books", url.path[len("/books/"):-len(".zip")])
-        if not (url.path.startswith("/books/") and url.path.endswith(".zip") and os.path.isdir(folder)):
-            return self.reply(404)
-        data = io.BytesIO()
-        with zipfile.ZipFile(data, "w") as z:
-            for root, _, files in os.walk(folder):
-                for name in files:
-                    z.write(os.path.join(root, name), os.path.relpath(os.path.join(root, name), folder))
-        self.reply(200, data.getvalue())
-
-    def reply(self, code, body=b""):
+            if "%s\t%s" % (query.get("id"), query.get("password")) in read("users.tsv").decode().splitlines():
+                body, code = secrets.token_hex(16).encode(), 200
+                sessions.add(body.decode())
+        elif query.get("session") in sessions:
+            body, code = b"", 404
+            if url.path == "/books":
+                body, code = read("books.tsv"), 200
+            elif url.path.startswith("/books/") and url.path.endswith(".zip") and os.path.isdir(folder):
+                data = io.BytesIO()
+                with zipfile.ZipFile(data, "w") as z:
+                    for root, _, files in os.walk(folder):
+                        for name in files:
+                            z.write(os.path.join(root, name), os.path.relpath(os.path.join(root, name), folder))
+                body, code = data.getvalue(), 200
         self.send_response(code)
         self.send_header("Content-Length", str(len(body)))
         self.end_headers()

@@ -6,7 +6,6 @@ using dlman;
 
 namespace Jr;
 
-// The downloaded titles on one bookshelf, in words a child reads.
 public class JrBookshelfView : Form {
     public JrBookshelfView(DlManApp app, int bookshelf_index, bool real_p) {
         this.Font = new Font(this.Font.FontFamily, 24);

@@ -6,7 +6,6 @@ using dlman;
 
 namespace Jr;
 
-// The current user's bookshelves as large, plain choices.
 public class JrSelectionView : Form {
     private int bookshelf_index = -1;
     private bool real_p = false;
@@ -14,12 +13,10 @@ public class JrSelectionView : Form {
     public JrSelectionView(DlManApp app) {
         this.Font = new Font(this.Font.FontFamily, 24);
         Button[] buttons = DlManNative.bookshelves().Select((bookshelf, i) => {
-            Button button = DlManApp.dialogButton(this, (string)bookshelf["name"], DialogResult.OK);
-            button.Click += (sender, e) => {
+            return DlManApp.dialogButton(this, (string)bookshelf["name"], DialogResult.OK, (sender, e) => {
                 this.bookshelf_index = i;
                 this.real_p = (bool)bookshelf["real_p"];
-            };
-            return button;
+            });
         }).ToArray();
         DlManApp.layoutView(this, buttons.Concat(new[] {
             DlManApp.dialogButton(this, "やめる", DialogResult.Cancel)}).ToArray());
