@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Windows.Forms;
 using Microsoft.VisualBasic.FileIO;
 
 namespace dlman;
@@ -67,6 +68,10 @@ public static unsafe class DlManNative {
     }
 
     public static void exit(int code) {
+        // Mono finalizes the forms at exit, and an open one then fails: dispose them first.
+        foreach (Form form in Application.OpenForms.Cast<Form>().ToArray()) {
+            form.Dispose();
+        }
         Environment.Exit(code);
     }
 

@@ -19,6 +19,7 @@ public class StudentBookshelfSettingView : Form {
         CheckedListBox title_list = new CheckedListBox();
         title_list.Width = 400;
         title_list.Enabled = real_p == false;
+        title_list.CheckOnClick = true;
         foreach (string id in ids) {
             title_list.Items.Add(DlManNative.titleInfo(id)[1], titles.Contains(id));
         }

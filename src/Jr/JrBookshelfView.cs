@@ -1,4 +1,3 @@
-using System.Data;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
@@ -10,7 +9,7 @@ public class JrBookshelfView : Form {
     public JrBookshelfView(DlManApp app, int bookshelf_index, bool real_p) {
         this.Font = new Font(this.Font.FontFamily, 24);
         ListBox title_list = new ListBox();
-        title_list.Width = 800;
+        title_list.Size = new Size(800, 400);
         foreach (string id in ((string)DlManNative.bookshelves()[bookshelf_index]["titles"]).Split(',')
                  .Where(id => DlManNative.downloadedIndex(id) >= 0)) {
             string[] title = DlManNative.titleInfo(id);
