@@ -68,7 +68,7 @@ public static unsafe class DlManNative {
     }
 
     public static void exit(int code) {
-        // Mono finalizes the forms at exit, and an open one then fails: dispose them first.
+        // Mono finalizes the forms at exit, which fails for open ones: dispose them first.
         foreach (Form form in Application.OpenForms.Cast<Form>().ToArray()) {
             form.Dispose();
         }
@@ -108,7 +108,6 @@ public static unsafe class DlManNative {
                                             "book id name kyouka ruby", "app current_user_id"}) {
                 DataTable table = db.Tables.Add(names.Split(' ')[0]);
                 foreach (string name in names.Split(' ').Skip(1)) {
-                    // a user's id is a number, a predicate a bool, the rest text
                     table.Columns.Add(name, name.EndsWith("_p") ? typeof(bool) :
                                       name.EndsWith("id") && table.TableName != "book" ? typeof(int) : typeof(string));
                 }

@@ -12,13 +12,15 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// Each test has its own settings, data folder and stand-in server, serving a copy of stubs/.
+// The tests run one at a time, each with its own settings, data folder and stand-in server,
+// serving a copy of stubs/.
 public unsafe class JobTests : IDisposable {
-    string home = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+    static string home;
     Process server;
     DlManApp app;
 
     public JobTests() {
+        home = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
         foreach (string file in Directory.GetFiles("../../../../stubs", "*", SearchOption.AllDirectories)) {
             Directory.CreateDirectory(Path.GetDirectoryName(home + file.Substring(11)));
