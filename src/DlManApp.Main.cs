@@ -130,7 +130,7 @@ public partial class DlManApp {
         this.portableDataThread(DlManNative.exportPortableData);
     }
 
-    // After a successful fetch, removes each downloaded title that the online list no longer has.
+    // Only after a successful fetch: removes each downloaded title that the list no longer has.
     private unsafe void removeUnreferencedDownloadedBookInstances() {
         if (this.progress_data->success_p == false) {
             return;

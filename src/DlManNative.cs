@@ -169,7 +169,7 @@ public static unsafe class DlManNative {
 
     public static void setBookshelf(int index, string name, string titles) {
         DataRow bookshelf = index < 0 ?
-            db.Tables["bookshelf"].Rows.Add(app_model->model.current_user_id, name, false, titles) :
+            db.Tables["bookshelf"].Rows.Add(app_model->model.current_user_id, "", false) :
             bookshelves()[index];
         bookshelf["name"] = name;
         bookshelf["titles"] = titles;

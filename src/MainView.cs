@@ -27,9 +27,9 @@ public class MainView : Form {
             app.updateMainViewBookshelfTabs();
         });
         this.addItem(items, "本だなの設定", () => {
-            if (this.tabs.SelectedIndex >= 0) {
-                app.showBookshelfSettingView(this.tabs.SelectedIndex,
-                                             (bool)DlManNative.bookshelves()[this.tabs.SelectedIndex]["real_p"]);
+            int index = this.tabs.SelectedIndex;
+            if (index >= 0) {
+                app.showBookshelfSettingView(index, (bool)DlManNative.bookshelves()[index]["real_p"]);
                 app.updateMainViewBookshelfTabs();
             }
         });

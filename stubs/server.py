@@ -25,7 +25,7 @@ class Handler(BaseHTTPRequestHandler):
                 body, code = secrets.token_hex(16).encode(), 200
                 sessions.add(body.decode())
         elif query.get("session") in sessions:
-            body, code = b"", 404
+            code = 404
             if url.path == "/books":
                 body, code = read("books.tsv"), 200
             elif url.path.startswith("/books/") and url.path.endswith(".zip") and os.path.isdir(folder):

@@ -26,6 +26,10 @@ public unsafe class JobTests : IDisposable {
             Directory.CreateDirectory(Path.GetDirectoryName(home + file.Substring(11)));
             File.Copy(file, home + file.Substring(11));
         }
+        this.serve();
+    }
+
+    void serve() {
         this.server = Process.Start("python3", home + "/stubs/server.py 8181");
         while (true) {
             try {
@@ -76,11 +80,12 @@ public unsafe class JobTests : IDisposable {
         this.app = new DlManApp();
     }
 
-    // Does the step on the next form of type T that shows, as a user would.
-    static void on<T>(Action<T> step) where T : Form {
+    // Does the step on the next form of type T (and class name) that shows, as a user would.
+    static void on<T>(Action<T> step, string name = null) where T : Form {
         EventHandler idle = null;
         idle = (sender, e) => {
-            T form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && f.Tag == null);
+            T form = Application.OpenForms.OfType<T>().FirstOrDefault(
+                f => f.Visible && f.Tag == null && (name == null || f.GetType().Name == name));
             if (form != null) {
                 Application.Idle -= idle;
                 form.Tag = "done";
@@ -227,7 +232,7 @@ public unsafe class JobTests : IDisposable {
 
     [Fact]
     public void juniorModeNeedsTheSetup() {
-        on<Form>(message => message.Close());
+        on<Form>(message => message.Close(), "MessageBoxForm");
         Assert.Equal(1, DlManApp.Main(new[] {"/jr"}));
     }
 
@@ -262,11 +267,14 @@ public unsafe class JobTests : IDisposable {
         Assert.False(DlManNative.networkLogin(&this.app.getAppModel()->model, "taro", "wrong", &status));
         Assert.Equal(21, status.code);
         this.stopServer();
-        on<ProgressView>(progress => on<Form>(message => message.Close()));
-        this.app.connect();
         Assert.False(DlManNative.downloadZipAndUnzip(this.app.getAppModel(), 0, &status));
         Assert.Equal(20, status.code);
         Assert.Single(DlManNative.rows("book"));
+        this.serve();
+        File.Delete(home + "/stubs/books.tsv");
+        this.restart();
+        on<Form>(message => message.Close(), "MessageBoxForm");
+        this.app.connect();
         Assert.True(this.downloaded("B001"));
     }
 
