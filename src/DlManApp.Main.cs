@@ -135,8 +135,8 @@ public partial class DlManApp {
         if (this.progress_data->success_p == false) {
             return;
         }
-        for (int i = DlManNative.db.Tables["book"].Rows.Count - 1; i >= 0; --i) {
-            string id = (string)DlManNative.db.Tables["book"].Rows[i]["id"];
+        for (int i = DlManNative.rows("book").Count() - 1; i >= 0; --i) {
+            string id = (string)DlManNative.rows("book").ElementAt(i)["id"];
             if (DlManNative.online_books.Any(b => b[0] == id) == false) {
                 DlManNative.removeTitle(this.app_model, i);
             }
@@ -156,6 +156,7 @@ public partial class DlManApp {
         }
         view.Controls.Add(panel);
         view.AutoSize = true;
+        view.AutoSizeMode = AutoSizeMode.GrowAndShrink;
         view.Text = "デイジーポッド６．２";
     }
 

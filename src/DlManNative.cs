@@ -32,7 +32,7 @@ public static unsafe class DlManNative {
     private static DlManAppModel *app_model;
     public static string data_folder;
     private static string session;
-    public static DataSet db;
+    private static DataSet db;
     // one title a row: id, name, kyouka, ruby
     public static List<string[]> online_books;
 
@@ -118,7 +118,7 @@ public static unsafe class DlManNative {
         model->model.current_user_id = (int)db.Tables["app"].Rows[0]["current_user_id"];
     }
 
-    public static void save() {
+    private static void save() {
         db.WriteXml(dbPath(), XmlWriteMode.WriteSchema);
     }
 
